@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using TiaBridge.Openness.Models;
-using TiaBridge.Openness.Services;
 
 namespace TiaBridge.Openness
 {

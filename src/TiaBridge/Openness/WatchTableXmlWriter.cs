@@ -265,8 +265,8 @@ namespace TiaBridge.Openness
             if (dotIndex >= 0)
                 value = value.Substring(0, dotIndex);
 
-            // Drops non-digits after cutting at the first dot, e.g. "21 SP1" becomes "21".
-            value = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(value, char.IsDigit)));
+            // Keeps the first run of digits after cutting at the first dot, e.g. "21 SP1" becomes "21".
+            value = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.TakeWhile(System.Linq.Enumerable.SkipWhile(value, c => !char.IsDigit(c)), char.IsDigit)));
             return value.Length > 0 ? "V" + value : "V18";
         }
 
