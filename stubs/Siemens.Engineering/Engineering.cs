@@ -323,7 +323,15 @@ namespace Siemens.Engineering
             Children("HistoryEntry").Select(e => new HistoryEntry(Time((string)e.Attribute("DateTime")), (string)e.Attribute("Text"))).ToList();
 
         public Composition<HW.Device> Devices => new Composition<HW.Device>(() => Wrapped<HW.Device>("Device"));
-        public HW.DeviceSystemGroup UngroupedDevicesGroup => Child<HW.DeviceSystemGroup>("UngroupedDevices");
+        /// <summary>Every project has this folder, also when its file leaves it out.</summary>
+        public HW.DeviceSystemGroup UngroupedDevicesGroup
+        {
+            get
+            {
+                if (Element.Element("UngroupedDevices") == null) Element.Add(new XElement("UngroupedDevices", new XAttribute("Name", "Ungrouped devices")));
+                return Child<HW.DeviceSystemGroup>("UngroupedDevices");
+            }
+        }
         public Composition<HW.DeviceUserGroup> DeviceGroups => new Composition<HW.DeviceUserGroup>(() => Wrapped<HW.DeviceUserGroup>("DeviceGroup"));
         public Composition<HW.Subnet> Subnets => new Composition<HW.Subnet>(() => Wrapped<HW.Subnet>("Subnet"));
 

@@ -17,6 +17,8 @@ namespace TiaBridge.Tests
     internal static class Bridge
     {
         internal static readonly string Root = FindRoot();
+        /// <summary>The bridge as built, without the stand-in beside it: the start finds it like a user's.</summary>
+        internal static readonly string Exe = Path.Combine(Root, "src", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "TiaBridge.exe");
         internal static readonly string OpennessDir = Path.Combine(Root, "stubs", "Siemens.Engineering", "bin", "Automation", "Portal V21", "PublicAPI", "V21", "net48");
 
         static Bridge()

@@ -86,10 +86,7 @@ namespace TiaBridge.Tests
         [Fact]
         public void Program_AnswersJsonLinesOverStdio()
         {
-            // The bridge as built, without the stand-in beside it: the start finds it like a user's.
-            var configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
-            var exe = Path.Combine(Bridge.Root, "src", "bin", configuration, "net48", "TiaBridge.exe");
-            var start = new ProcessStartInfo("mono", "\"" + exe + "\"")
+            var start = new ProcessStartInfo("mono", "\"" + Bridge.Exe + "\"")
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
