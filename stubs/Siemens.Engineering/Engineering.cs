@@ -235,7 +235,7 @@ namespace Siemens.Engineering
     public enum ImportOptions { None = 0, Override = 1 }
 
     [Flags]
-    public enum ExportOptions { None = 0, WithDefaults = 1, WithReadOnly = 2 }
+    public enum ExportOptions { None = 0, WithDefaults = 1 }
 
     public enum TiaPortalMode { WithoutUserInterface, WithUserInterface }
 
@@ -258,7 +258,7 @@ namespace Siemens.Engineering
         public TiaPortal Attach() => new TiaPortal(TiaPortal.Load(ProjectPath.FullName));
     }
 
-    public sealed class TiaPortal : IDisposable
+    public sealed class TiaPortal
     {
         /// <summary>Projects are loaded once per run, so changes persist between calls; nothing is written back.</summary>
         static readonly Dictionary<string, Project> Loaded = new Dictionary<string, Project>(StringComparer.Ordinal);
@@ -292,8 +292,6 @@ namespace Siemens.Engineering
                 return project;
             }
         }
-
-        public void Dispose() { }
     }
 
     public sealed class Project : EngineeringObject

@@ -181,6 +181,27 @@ namespace Siemens.Engineering.SW
     }
 }
 
+namespace Siemens.Engineering.SW
+{
+    /// <summary>The objects of one kind in a folder, which an import adds to.</summary>
+    public class ImportableComposition<T> : Composition<T> where T : EngineeringObject
+    {
+        readonly XElement _folder;
+        readonly string[] _kinds;
+
+        internal ImportableComposition(XElement folder, params string[] kinds)
+            : base(() => folder.Elements().Where(e => kinds.Contains(e.Name.LocalName)).Select(e => (T)EngineeringObject.Wrap(e)))
+        {
+            _folder = folder;
+            _kinds = kinds;
+        }
+
+        public IList<T> Import(FileInfo path, ImportOptions options) => Import(path.FullName, options.HasFlag(ImportOptions.Override));
+
+        internal IList<T> Import(string path, bool overrideExisting) => Document.Import<T>(_folder, path, overrideExisting, _kinds);
+    }
+}
+
 namespace Siemens.Engineering.Compiler
 {
     public interface ICompilable
@@ -270,26 +291,15 @@ namespace Siemens.Engineering.SW.Blocks
         internal PlcBlockUserGroup(XElement element) : base(element) { }
     }
 
-    public sealed class PlcBlockComposition : Composition<PlcBlock>
+    public sealed class PlcBlockComposition : ImportableComposition<PlcBlock>
     {
-        static readonly string[] Kinds = { "OB", "FB", "FC", "GlobalDB", "InstanceDB" };
-        readonly XElement _folder;
-
-        internal PlcBlockComposition(XElement folder)
-            : base(() => folder.Elements().Where(e => Kinds.Contains(e.Name.LocalName)).Select(e => (PlcBlock)EngineeringObject.Wrap(e)))
-        {
-            _folder = folder;
-        }
-
-        public IList<PlcBlock> Import(FileInfo path, ImportOptions options) =>
-            Document.Import<PlcBlock>(_folder, path.FullName, options.HasFlag(ImportOptions.Override), Kinds);
+        internal PlcBlockComposition(XElement folder) : base(folder, "OB", "FB", "FC", "GlobalDB", "InstanceDB") { }
 
         public DocumentImportResult ImportFromDocuments(DirectoryInfo directory, string name, ImportDocumentOptions options)
         {
-            var declaration = Path.Combine(directory.FullName, name + ".s7dcl");
             try
             {
-                var blocks = Document.Import<PlcBlock>(_folder, declaration, options.HasFlag(ImportDocumentOptions.Override), Kinds);
+                var blocks = Import(Path.Combine(directory.FullName, name + ".s7dcl"), options.HasFlag(ImportDocumentOptions.Override));
                 return new DocumentImportResult(DocumentResultState.Success, blocks);
             }
             catch (Exception ex) when (ex is XmlException || ex is IOException || ex is EngineeringException)
@@ -370,22 +380,8 @@ namespace Siemens.Engineering.SW.Tags
     {
         internal PlcTagTableGroup(XElement element) : base(element) { }
 
-        public PlcTagTableComposition TagTables => new PlcTagTableComposition(Element);
+        public ImportableComposition<PlcTagTable> TagTables => new ImportableComposition<PlcTagTable>(Element, "PlcTagTable");
         public Composition<PlcTagTableGroup> Groups => new Composition<PlcTagTableGroup>(() => Wrapped<PlcTagTableGroup>("TagTableGroup"));
-    }
-
-    public sealed class PlcTagTableComposition : Composition<PlcTagTable>
-    {
-        readonly XElement _folder;
-
-        internal PlcTagTableComposition(XElement folder)
-            : base(() => folder.Elements("PlcTagTable").Select(e => (PlcTagTable)EngineeringObject.Wrap(e)))
-        {
-            _folder = folder;
-        }
-
-        public IList<PlcTagTable> Import(FileInfo path, ImportOptions options) =>
-            Document.Import<PlcTagTable>(_folder, path.FullName, options.HasFlag(ImportOptions.Override), "PlcTagTable");
     }
 
     public sealed class PlcTagTable : EngineeringObject
@@ -413,22 +409,8 @@ namespace Siemens.Engineering.SW.Types
     {
         internal PlcTypeGroup(XElement element) : base(element) { }
 
-        public PlcTypeComposition Types => new PlcTypeComposition(Element);
+        public ImportableComposition<PlcType> Types => new ImportableComposition<PlcType>(Element, "PlcStruct");
         public Composition<PlcTypeGroup> Groups => new Composition<PlcTypeGroup>(() => Wrapped<PlcTypeGroup>("TypeGroup"));
-    }
-
-    public sealed class PlcTypeComposition : Composition<PlcType>
-    {
-        readonly XElement _folder;
-
-        internal PlcTypeComposition(XElement folder)
-            : base(() => folder.Elements("PlcStruct").Select(e => (PlcType)EngineeringObject.Wrap(e)))
-        {
-            _folder = folder;
-        }
-
-        public IList<PlcType> Import(FileInfo path, ImportOptions options) =>
-            Document.Import<PlcType>(_folder, path.FullName, options.HasFlag(ImportOptions.Override), "PlcStruct");
     }
 
     public sealed class PlcType : CompiledObject
@@ -443,22 +425,8 @@ namespace Siemens.Engineering.SW.WatchAndForceTables
     {
         internal PlcWatchAndForceTableGroup(XElement element) : base(element) { }
 
-        public PlcWatchTableComposition WatchTables => new PlcWatchTableComposition(Element);
+        public ImportableComposition<PlcWatchTable> WatchTables => new ImportableComposition<PlcWatchTable>(Element, "PlcWatchTable");
         public Composition<PlcWatchAndForceTableGroup> Groups => new Composition<PlcWatchAndForceTableGroup>(() => Wrapped<PlcWatchAndForceTableGroup>("WatchTableGroup"));
-    }
-
-    public sealed class PlcWatchTableComposition : Composition<PlcWatchTable>
-    {
-        readonly XElement _folder;
-
-        internal PlcWatchTableComposition(XElement folder)
-            : base(() => folder.Elements("PlcWatchTable").Select(e => (PlcWatchTable)EngineeringObject.Wrap(e)))
-        {
-            _folder = folder;
-        }
-
-        public IList<PlcWatchTable> Import(FileInfo path, ImportOptions options) =>
-            Document.Import<PlcWatchTable>(_folder, path.FullName, options.HasFlag(ImportOptions.Override), "PlcWatchTable");
     }
 
     public sealed class PlcWatchTable : EngineeringObject

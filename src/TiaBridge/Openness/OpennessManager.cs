@@ -268,7 +268,7 @@ namespace TiaBridge.Openness
             return _hosts[version].UpdatePlcBlock(plcName, blockName, blockNumber, name, newNumber, optimized);
         }
 
-        public ImportPlcBlockSourceResult ImportPlcBlockSource(int processId, string plcName, string[] folderPath, string filePath)
+        public ImportPlcBlockSdResult ImportPlcBlockSource(int processId, string plcName, string[] folderPath, string filePath)
         {
             string version;
             if (!_processVersions.TryGetValue(processId, out version))

@@ -142,14 +142,6 @@ namespace TiaBridge.Openness
         public List<PlcSoftwareStatistics> Plcs { get; set; } = new List<PlcSoftwareStatistics>();
     }
 
-    [Serializable]
-    public sealed class ImportPlcBlockSourceResult
-    {
-        public bool Ok { get; set; }
-        public int ImportedBlockCount { get; set; }
-        public List<PlcBlockInfo> ImportedBlocks { get; set; } = new List<PlcBlockInfo>();
-    }
-
     /// <summary>
     /// Lists only the .s7dcl and .s7res files of the block that exist after the export.
     /// </summary>
@@ -265,11 +257,11 @@ namespace TiaBridge.Openness
     }
 
     /// <summary>
-    /// A PROFIBUS node with every attribute of the node and of its segment, and whether each can
+    /// A network node with every attribute of the node and of its segment, and whether each can
     /// be set.
     /// </summary>
     [Serializable]
-    public sealed class ProfibusNodeInfo
+    public abstract class NetworkNodeInfo
     {
         public string DeviceName { get; set; } = string.Empty;
         public string DeviceType { get; set; }
@@ -284,24 +276,11 @@ namespace TiaBridge.Openness
         public Dictionary<string, bool> SubnetWritable { get; set; } = new Dictionary<string, bool>();
     }
 
-    /// <summary>
-    /// The AS-i counterpart of ProfibusNodeInfo.
-    /// </summary>
     [Serializable]
-    public sealed class AsiNodeInfo
-    {
-        public string DeviceName { get; set; } = string.Empty;
-        public string DeviceType { get; set; }
-        public string InterfaceName { get; set; } = string.Empty;
-        public string NodeName { get; set; } = string.Empty;
-        public string SubnetName { get; set; }
-        public string Address { get; set; }
-        public string IoControllerName { get; set; }
-        public Dictionary<string, string> Attributes { get; set; } = new Dictionary<string, string>();
-        public Dictionary<string, bool> Writable { get; set; } = new Dictionary<string, bool>();
-        public Dictionary<string, string> SubnetAttributes { get; set; } = new Dictionary<string, string>();
-        public Dictionary<string, bool> SubnetWritable { get; set; } = new Dictionary<string, bool>();
-    }
+    public sealed class ProfibusNodeInfo : NetworkNodeInfo { }
+
+    [Serializable]
+    public sealed class AsiNodeInfo : NetworkNodeInfo { }
 
     /// <summary>
     /// Value is the station that hosts the IO controller (what set calls take), Label the

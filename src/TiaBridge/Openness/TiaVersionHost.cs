@@ -185,7 +185,7 @@ namespace TiaBridge.Openness
             return _worker.Invoke(() => DoUpdatePlcBlock(plcName, blockName, blockNumber, name, newNumber, optimized));
         }
 
-        public ImportPlcBlockSourceResult ImportPlcBlockSource(
+        public ImportPlcBlockSdResult ImportPlcBlockSource(
             string plcName,
             string[] folderPath,
             string filePath)
@@ -1936,7 +1936,7 @@ namespace TiaBridge.Openness
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private ImportPlcBlockSourceResult DoImportPlcBlockSource(
+        private ImportPlcBlockSdResult DoImportPlcBlockSource(
             string plcName,
             string[] folderPath,
             string filePath)
@@ -1963,7 +1963,7 @@ namespace TiaBridge.Openness
                     blocks.Add(ToBlockInfo(block));
             }
 
-            return new ImportPlcBlockSourceResult
+            return new ImportPlcBlockSdResult
             {
                 Ok = true,
                 ImportedBlockCount = blocks.Count,
