@@ -112,7 +112,7 @@ namespace Siemens.Engineering
 
         internal string Text(string name) => (string)Element.Attribute(name);
 
-        internal int Int(string name) => GetAttribute(name) is int value ? value : 0;
+        internal int Int(string name) => Element.Attribute(name) != null && GetAttribute(name) is int value ? value : 0;
 
         internal bool Bool(string name) => Element.Attribute(name) != null && GetAttribute(name) is bool value && value;
 
