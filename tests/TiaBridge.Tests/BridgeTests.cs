@@ -43,8 +43,11 @@ namespace TiaBridge.Tests
         [Fact]
         public void AttachAndDetach_AfterDetachTheIdIsUnknown()
         {
+            var line1 = Bridge.Attach();
             var id = Bridge.Call("listInstances").First(p => ((string)p["ProjectPath"]).EndsWith("Packaging.xml")).Value<int>("Id");
             Assert.Equal("Packaging", (string)Bridge.Call("attach", new { processId = id })["Name"]);
+            // Two processes of one version stay attached side by side.
+            Assert.Equal("Line1", (string)Bridge.Call("getProject", new { processId = line1 })["Name"]);
 
             Assert.True((bool)Bridge.Call("detach", new { processId = id })["ok"]);
 

@@ -20,14 +20,15 @@ namespace TiaBridge.Openness
         /// </summary>
         readonly Dictionary<string, AppDomain> _domains = new Dictionary<string, AppDomain>();
         /// <summary>
-        /// Same keys as the domain map; a version has a host here only once its domain exists and
-        /// the resolver is registered in it.
+        /// Keyed by version for the host that lists a version's processes, and by version and
+        /// process id for the host of each listed process. A version has hosts here only once its
+        /// domain exists and the resolver is registered in it.
         /// </summary>
         readonly Dictionary<string, TiaVersionHost> _hosts = new Dictionary<string, TiaVersionHost>();
         /// <summary>
-        /// Routes a process id to the version whose host saw it. Entries are written only by
-        /// ListInstances and removed only by Detach, so every other call fails until a listing has
-        /// run.
+        /// Routes a process id to the key of its own host, in the domain of the version whose host
+        /// saw it. Entries are written only by ListInstances and removed only by Detach, so every
+        /// other call fails until a listing has run.
         /// </summary>
         readonly Dictionary<int, string> _processVersions = new Dictionary<int, string>();
 
@@ -52,9 +53,13 @@ namespace TiaBridge.Openness
                     // The host does not know which version it serves, so the version is stamped on
                     // each result here.
                     p.Version = v.Version;
-                    // Overwrites on a repeated id, so a re-listing replaces any earlier mapping
-                    // instead of failing.
-                    _processVersions[p.Id] = v.Version;
+                    // Each process gets a host of its own in the version's domain, since a host
+                    // holds one attached project. Overwrites on a repeated id, so a re-listing
+                    // replaces any earlier mapping instead of failing.
+                    string key = v.Version + "/" + p.Id;
+                    if (!_hosts.ContainsKey(key))
+                        _hosts[key] = (TiaVersionHost)_domains[v.Version].CreateInstanceFromAndUnwrap(typeof(TiaVersionHost).Assembly.Location, typeof(TiaVersionHost).FullName);
+                    _processVersions[p.Id] = key;
                     list.Add(p);
                 }
             }
@@ -62,22 +67,22 @@ namespace TiaBridge.Openness
         }
 
         /// <summary>
-        /// Attaches the version's host to the given process. The host is reached by version, not by
-        /// process, so two processes of one version share one host.
+        /// Attaches the process's own host to the given process, so two processes of one version
+        /// stay attached side by side.
         /// </summary>
         public ProjectInfo Attach(int processId)
         {
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            // The indexer cannot miss: any version in the process map was added by ListInstances
-            // after GetOrCreateHost stored its host.
+            // The indexer cannot miss: any key in the process map was added by ListInstances
+            // after it stored the process's host.
             return _hosts[version].Attach(processId);
         }
 
         /// <summary>
-        /// Detaches the version's host; the host's Detach takes no process id, so it acts on
-        /// whatever that host is attached to.
+        /// Detaches the process's own host; the host's Detach takes no process id, so it acts on
+        /// whatever that host is attached to, which is this process only.
         /// </summary>
         public void Detach(int processId)
         {
@@ -93,8 +98,8 @@ namespace TiaBridge.Openness
         }
 
         /// <summary>
-        /// From here on each method follows one pattern: look up the version for the process, fail
-        /// with a hint to list first, then forward to that version's host.
+        /// From here on each method follows one pattern: look up the host key for the process, fail
+        /// with a hint to list first, then forward to that process's host.
         /// </summary>
         public ProjectInfo GetProject(int processId)
         {
@@ -569,22 +574,31 @@ namespace TiaBridge.Openness
             // assembly from the same folder.
             var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase };
             var domain = AppDomain.CreateDomain("TiaOpenness-" + version, null, setup);
+            try
+            {
+                string hostAssemblyPath = typeof(TiaVersionHost).Assembly.Location;
+                var boot = typeof(AssemblyResolverBootstrap).FullName ?? throw new InvalidOperationException("AssemblyResolverBootstrap has no FullName.");
+                // The bootstrap is created inside the new domain and must be set up before the host is
+                // created, so Openness references from the host resolve against this version's
+                // directory instead of the default probing path.
+                var bootstrap = (AssemblyResolverBootstrap)domain.CreateInstanceFromAndUnwrap(hostAssemblyPath, boot);
+                bootstrap.Register(opennessDir);
 
-            string hostAssemblyPath = typeof(TiaVersionHost).Assembly.Location;
-            var boot = typeof(AssemblyResolverBootstrap).FullName ?? throw new InvalidOperationException("AssemblyResolverBootstrap has no FullName.");
-            // The bootstrap is created inside the new domain and must be set up before the host is
-            // created, so Openness references from the host resolve against this version's
-            // directory instead of the default probing path.
-            var bootstrap = (AssemblyResolverBootstrap)domain.CreateInstanceFromAndUnwrap(hostAssemblyPath, boot);
-            bootstrap.Register(opennessDir);
-
-            var typeName = typeof(TiaVersionHost).FullName ?? throw new InvalidOperationException("TiaVersionHost has no FullName.");
-            // The host is unwrapped into this domain for cross-domain calls. It is created from
-            // the same assembly file as the bootstrap, so both live in the version's domain.
-            host = (TiaVersionHost)domain.CreateInstanceFromAndUnwrap(hostAssemblyPath, typeName);
+                var typeName = typeof(TiaVersionHost).FullName ?? throw new InvalidOperationException("TiaVersionHost has no FullName.");
+                // The host is unwrapped into this domain for cross-domain calls. It is created from
+                // the same assembly file as the bootstrap, so both live in the version's domain.
+                host = (TiaVersionHost)domain.CreateInstanceFromAndUnwrap(hostAssemblyPath, typeName);
+            }
+            catch
+            {
+                // A domain whose resolver or host failed is never cached, so it is unloaded here
+                // rather than leaked on every retry.
+                AppDomain.Unload(domain);
+                throw;
+            }
 
             // Stored only after both objects were created, so a failure above leaves no cache
-            // entry and the next call retries from scratch.
+            // entry and the next call retries from scratch in a new domain.
             _domains[version] = domain;
             _hosts[version] = host;
             return host;
