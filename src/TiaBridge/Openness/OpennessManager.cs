@@ -26,9 +26,9 @@ namespace TiaBridge.Openness
         /// </summary>
         readonly Dictionary<string, TiaVersionHost> _hosts = new Dictionary<string, TiaVersionHost>();
         /// <summary>
-        /// Routes a process id to the key of its own host, in the domain of the version whose host
-        /// saw it. Entries are written only by ListInstances and removed only by Detach, so every
-        /// other call fails until a listing has run.
+        /// Routes a process id to the version whose host saw it. Entries are written only by
+        /// ListInstances and removed only by Detach, so every other call fails until a listing has
+        /// run.
         /// </summary>
         readonly Dictionary<int, string> _processVersions = new Dictionary<int, string>();
 
@@ -56,10 +56,10 @@ namespace TiaBridge.Openness
                     // Each process gets a host of its own in the version's domain, since a host
                     // holds one attached project. Overwrites on a repeated id, so a re-listing
                     // replaces any earlier mapping instead of failing.
-                    string key = v.Version + "/" + p.Id;
+                    string key = HostKey(v.Version, p.Id);
                     if (!_hosts.ContainsKey(key))
                         _hosts[key] = (TiaVersionHost)_domains[v.Version].CreateInstanceFromAndUnwrap(typeof(TiaVersionHost).Assembly.Location, typeof(TiaVersionHost).FullName);
-                    _processVersions[p.Id] = key;
+                    _processVersions[p.Id] = v.Version;
                     list.Add(p);
                 }
             }
@@ -75,9 +75,9 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            // The indexer cannot miss: any key in the process map was added by ListInstances
+            // The indexer cannot miss: any version in the process map was added by ListInstances
             // after it stored the process's host.
-            return _hosts[version].Attach(processId);
+            return _hosts[HostKey(version, processId)].Attach(processId);
         }
 
         /// <summary>
@@ -91,14 +91,14 @@ namespace TiaBridge.Openness
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
             // Runs before the mapping is removed, so if the host throws the id stays mapped and
             // Detach can be retried.
-            _hosts[version].Detach();
+            _hosts[HostKey(version, processId)].Detach();
             // After this, calls for the id fail with the "Unknown process id" error until
             // ListInstances is run again; the AppDomain and host stay alive.
             _processVersions.Remove(processId);
         }
 
         /// <summary>
-        /// From here on each method follows one pattern: look up the host key for the process, fail
+        /// From here on each method follows one pattern: look up the version for the process, fail
         /// with a hint to list first, then forward to that process's host.
         /// </summary>
         public ProjectInfo GetProject(int processId)
@@ -106,7 +106,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetProject();
+            return _hosts[HostKey(version, processId)].GetProject();
         }
 
         public ProjectStatisticsInfo GetProjectStatistics(int processId)
@@ -114,7 +114,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetProjectStatistics();
+            return _hosts[HostKey(version, processId)].GetProjectStatistics();
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].LoginSafety(station, plcName, password);
+            return _hosts[HostKey(version, processId)].LoginSafety(station, plcName, password);
         }
 
         public ProjectInfo LogoffSafety(int processId, string station, string plcName)
@@ -133,7 +133,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].LogoffSafety(station, plcName);
+            return _hosts[HostKey(version, processId)].LogoffSafety(station, plcName);
         }
 
         public CompileResultInfo Compile(int processId)
@@ -141,7 +141,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].Compile();
+            return _hosts[HostKey(version, processId)].Compile();
         }
 
         public PlcCompileInfo CompilePlcSoftware(int processId, string plcName)
@@ -149,7 +149,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].CompilePlcSoftware(plcName);
+            return _hosts[HostKey(version, processId)].CompilePlcSoftware(plcName);
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].CompilePlcBlock(plcName, blockNumber, blockName);
+            return _hosts[HostKey(version, processId)].CompilePlcBlock(plcName, blockNumber, blockName);
         }
 
         public PlcCompileInfo CompilePlcType(int processId, string plcName, string[] folderPath, string typeName)
@@ -169,7 +169,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].CompilePlcType(plcName, folderPath, typeName);
+            return _hosts[HostKey(version, processId)].CompilePlcType(plcName, folderPath, typeName);
         }
 
         public List<DeviceInfo> GetHardware(int processId)
@@ -177,7 +177,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetHardware();
+            return _hosts[HostKey(version, processId)].GetHardware();
         }
 
         public List<PlcSoftwareInfo> GetSoftware(int processId)
@@ -185,7 +185,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSoftware();
+            return _hosts[HostKey(version, processId)].GetSoftware();
         }
 
         public List<PlcSoftwareInfo> GetSoftwareExplorer(int processId)
@@ -193,56 +193,56 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSoftwareExplorer();
+            return _hosts[HostKey(version, processId)].GetSoftwareExplorer();
         }
         public PlcSoftwareInfo GetSoftwareExplorerPlc(int processId, string plcName)
         {
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSoftwareExplorerPlc(plcName);
+            return _hosts[HostKey(version, processId)].GetSoftwareExplorerPlc(plcName);
         }
         public PlcBlockInfo GetSoftwareExplorerBlock(int processId, string plcName, int blockNumber, string blockName)
         {
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSoftwareExplorerBlock(plcName, blockNumber, blockName);
+            return _hosts[HostKey(version, processId)].GetSoftwareExplorerBlock(plcName, blockNumber, blockName);
         }
         public PlcBlockGroupInfo GetSoftwareExplorerFolder(int processId, string plcName, string[] folderPath)
         {
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSoftwareExplorerFolder(plcName, folderPath);
+            return _hosts[HostKey(version, processId)].GetSoftwareExplorerFolder(plcName, folderPath);
         }
         public List<PlcSoftwareInfo> GetSoftwareTagTables(int processId)
         {
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSoftwareTagTables();
+            return _hosts[HostKey(version, processId)].GetSoftwareTagTables();
         }
         public PlcSoftwareInfo GetSoftwareTagTablesPlc(int processId, string plcName)
         {
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSoftwareTagTablesPlc(plcName);
+            return _hosts[HostKey(version, processId)].GetSoftwareTagTablesPlc(plcName);
         }
         public List<PlcSoftwareInfo> GetSoftwareTypes(int processId)
         {
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSoftwareTypes();
+            return _hosts[HostKey(version, processId)].GetSoftwareTypes();
         }
         public PlcTypeGroupInfo GetSoftwareTypesFolder(int processId, string plcName, string[] folderPath)
         {
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSoftwareTypesFolder(plcName, folderPath);
+            return _hosts[HostKey(version, processId)].GetSoftwareTypesFolder(plcName, folderPath);
         }
 
         public List<PlcSoftwareInfo> GetSoftwareWatchTables(int processId)
@@ -250,7 +250,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSoftwareWatchTables();
+            return _hosts[HostKey(version, processId)].GetSoftwareWatchTables();
         }
 
         public PlcWatchTableGroupInfo GetSoftwareWatchTablesFolder(int processId, string plcName, string[] folderPath)
@@ -258,7 +258,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSoftwareWatchTablesFolder(plcName, folderPath);
+            return _hosts[HostKey(version, processId)].GetSoftwareWatchTablesFolder(plcName, folderPath);
         }
 
         /// <summary>
@@ -270,7 +270,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].UpdatePlcBlock(plcName, blockName, blockNumber, name, newNumber, optimized);
+            return _hosts[HostKey(version, processId)].UpdatePlcBlock(plcName, blockName, blockNumber, name, newNumber, optimized);
         }
 
         public ImportPlcBlockSdResult ImportPlcBlockSource(int processId, string plcName, string[] folderPath, string filePath)
@@ -278,7 +278,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].ImportPlcBlockSource(plcName, folderPath, filePath);
+            return _hosts[HostKey(version, processId)].ImportPlcBlockSource(plcName, folderPath, filePath);
         }
 
         public bool ExportPlcBlockSource(int processId, string plcName, string blockName, int blockNumber, string filePath)
@@ -286,7 +286,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].ExportPlcBlockSource(plcName, blockName, blockNumber, filePath);
+            return _hosts[HostKey(version, processId)].ExportPlcBlockSource(plcName, blockName, blockNumber, filePath);
         }
 
         public ExportPlcBlockSdResult ExportPlcBlockSd(int processId, string plcName, string blockName, int blockNumber, string targetDirectory)
@@ -294,7 +294,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].ExportPlcBlockSd(plcName, blockName, blockNumber, targetDirectory);
+            return _hosts[HostKey(version, processId)].ExportPlcBlockSd(plcName, blockName, blockNumber, targetDirectory);
         }
 
         public ImportPlcBlockSdResult ImportPlcBlockSd(int processId, string plcName, string[] folderPath, string filePath)
@@ -302,7 +302,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].ImportPlcBlockSd(plcName, folderPath, filePath);
+            return _hosts[HostKey(version, processId)].ImportPlcBlockSd(plcName, folderPath, filePath);
         }
 
         public ImportPlcTagTableSourceResult ImportPlcTagTableSource(int processId, string plcName, string[] folderPath, string filePath)
@@ -310,7 +310,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].ImportPlcTagTableSource(plcName, folderPath, filePath);
+            return _hosts[HostKey(version, processId)].ImportPlcTagTableSource(plcName, folderPath, filePath);
         }
 
         public bool ExportPlcTagTable(int processId, string plcName, string[] folderPath, string tableName, string filePath)
@@ -318,7 +318,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].ExportPlcTagTable(plcName, folderPath, tableName, filePath);
+            return _hosts[HostKey(version, processId)].ExportPlcTagTable(plcName, folderPath, tableName, filePath);
         }
 
         public ImportPlcTypeSourceResult ImportPlcTypeSource(int processId, string plcName, string[] folderPath, string filePath)
@@ -326,7 +326,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].ImportPlcTypeSource(plcName, folderPath, filePath);
+            return _hosts[HostKey(version, processId)].ImportPlcTypeSource(plcName, folderPath, filePath);
         }
 
         public bool ExportPlcType(int processId, string plcName, string[] folderPath, string typeName, string filePath)
@@ -334,7 +334,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].ExportPlcType(plcName, folderPath, typeName, filePath);
+            return _hosts[HostKey(version, processId)].ExportPlcType(plcName, folderPath, typeName, filePath);
         }
 
         public ImportPlcWatchTableSourceResult ImportPlcWatchTableSource(int processId, string plcName, string[] folderPath, string filePath)
@@ -344,7 +344,7 @@ namespace TiaBridge.Openness
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
             // This is the only forwarder that also passes the version string, so the host can act
             // on the engineering version for this import.
-            return _hosts[version].ImportPlcWatchTableSource(plcName, folderPath, filePath, version);
+            return _hosts[HostKey(version, processId)].ImportPlcWatchTableSource(plcName, folderPath, filePath, version);
         }
 
         public bool ExportPlcWatchTable(int processId, string plcName, string[] folderPath, string tableName, string filePath)
@@ -352,7 +352,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].ExportPlcWatchTable(plcName, folderPath, tableName, filePath);
+            return _hosts[HostKey(version, processId)].ExportPlcWatchTable(plcName, folderPath, tableName, filePath);
         }
 
         public List<DeviceControllerInfo> GetDeviceControllers(int processId)
@@ -360,14 +360,14 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetDeviceControllers();
+            return _hosts[HostKey(version, processId)].GetDeviceControllers();
         }
         public List<ProfinetInterfaceInfo> GetProfinetInterfaces(int processId)
         {
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetProfinetInterfaces();
+            return _hosts[HostKey(version, processId)].GetProfinetInterfaces();
         }
 
         public List<DriveInfo> GetDrives(int processId)
@@ -375,7 +375,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetDrives();
+            return _hosts[HostKey(version, processId)].GetDrives();
         }
         /// <summary>
         /// Unpacks the update object into separate arguments before crossing into the version's
@@ -386,7 +386,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetDriveAddresses(station,
+            return _hosts[HostKey(version, processId)].SetDriveAddresses(station,
                 update.MessageInStartAddress, update.MessageOutStartAddress,
                 update.MessageInSafeStartAddress, update.MessageOutSafeStartAddress,
                 update.SafeDestinationAddress);
@@ -396,7 +396,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSafetyChannels(deviceName);
+            return _hosts[HostKey(version, processId)].GetSafetyChannels(deviceName);
         }
         /// <summary>
         /// The nullable arguments are forwarded as they are, so the host receives null for any
@@ -407,14 +407,14 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetSafetyChannel(deviceName, cardName, slot, number, ioType, active, sensorEvaluation, sensorSupply);
+            return _hosts[HostKey(version, processId)].SetSafetyChannel(deviceName, cardName, slot, number, ioType, active, sensorEvaluation, sensorSupply);
         }
         public List<IoAddressInfo> GetIoAddresses(int processId, string deviceName, int depth)
         {
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetIoAddresses(deviceName, depth);
+            return _hosts[HostKey(version, processId)].GetIoAddresses(deviceName, depth);
         }
         /// <summary>
         /// startAddress and bitOffset are forwarded with the other lookup values. The nullable new*
@@ -427,7 +427,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetIoAddress(deviceName, cardName, slot, ioType, startAddress, bitOffset, potentialGroup,
+            return _hosts[HostKey(version, processId)].SetIoAddress(deviceName, cardName, slot, ioType, startAddress, bitOffset, potentialGroup,
                 newStartAddress, newBitOffset, fDestAddress);
         }
 
@@ -436,7 +436,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetProfibusNodes();
+            return _hosts[HostKey(version, processId)].GetProfibusNodes();
         }
 
         public List<AsiNodeInfo> GetAsiNodes(int processId)
@@ -444,7 +444,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetAsiNodes();
+            return _hosts[HostKey(version, processId)].GetAsiNodes();
         }
 
         public bool SetProfibusAttribute(int processId, string deviceName, string interfaceName, string nodeName, bool onSubnet, string attribute, string value)
@@ -452,7 +452,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetProfibusAttribute(deviceName, interfaceName, nodeName, onSubnet, attribute, value);
+            return _hosts[HostKey(version, processId)].SetProfibusAttribute(deviceName, interfaceName, nodeName, onSubnet, attribute, value);
         }
 
         public bool SetAsiAttribute(int processId, string deviceName, string interfaceName, string nodeName, bool onSubnet, string attribute, string value)
@@ -460,7 +460,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetAsiAttribute(deviceName, interfaceName, nodeName, onSubnet, attribute, value);
+            return _hosts[HostKey(version, processId)].SetAsiAttribute(deviceName, interfaceName, nodeName, onSubnet, attribute, value);
         }
 
         public string[] GetSegments(int processId, string netType)
@@ -468,7 +468,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetSegments(netType);
+            return _hosts[HostKey(version, processId)].GetSegments(netType);
         }
 
         public bool SetNodeSegment(int processId, string deviceName, string interfaceName, string nodeName, string netType, string segmentName)
@@ -476,7 +476,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetNodeSegment(deviceName, interfaceName, nodeName, netType, segmentName);
+            return _hosts[HostKey(version, processId)].SetNodeSegment(deviceName, interfaceName, nodeName, netType, segmentName);
         }
 
         public IoControllerOption[] GetIoControllers(int processId)
@@ -484,7 +484,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetIoControllers();
+            return _hosts[HostKey(version, processId)].GetIoControllers();
         }
 
         public bool SetNodeIoController(int processId, string deviceName, string interfaceName, string nodeName, string ioControllerName)
@@ -492,7 +492,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetNodeIoController(deviceName, interfaceName, nodeName, ioControllerName);
+            return _hosts[HostKey(version, processId)].SetNodeIoController(deviceName, interfaceName, nodeName, ioControllerName);
         }
 
         public bool SetDeviceName(int processId, string deviceName, string newDeviceName)
@@ -500,7 +500,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetDeviceName(deviceName, newDeviceName);
+            return _hosts[HostKey(version, processId)].SetDeviceName(deviceName, newDeviceName);
         }
 
         public bool SetControllerName(int processId, string deviceName, string controllerName, string newControllerName)
@@ -508,7 +508,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetControllerName(deviceName, controllerName, newControllerName);
+            return _hosts[HostKey(version, processId)].SetControllerName(deviceName, controllerName, newControllerName);
         }
 
         public NameConsolidationResult ConsolidateNames(int processId, string mode)
@@ -516,7 +516,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].ConsolidateNames(mode);
+            return _hosts[HostKey(version, processId)].ConsolidateNames(mode);
         }
 
         public bool SetProfinetAddress(int processId, string deviceName, string interfaceName, string nodeName, string ipAddress, string subnetMask, string routerAddress, bool useRouter)
@@ -524,7 +524,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetProfinetAddress(deviceName, interfaceName, nodeName, ipAddress, subnetMask, routerAddress, useRouter);
+            return _hosts[HostKey(version, processId)].SetProfinetAddress(deviceName, interfaceName, nodeName, ipAddress, subnetMask, routerAddress, useRouter);
         }
 
         public bool SetProfinetIdentity(int processId, string deviceName, string interfaceName, string nodeName, string pnDeviceNumber, string pnDeviceName)
@@ -532,7 +532,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetProfinetIdentity(deviceName, interfaceName, nodeName, pnDeviceNumber, pnDeviceName);
+            return _hosts[HostKey(version, processId)].SetProfinetIdentity(deviceName, interfaceName, nodeName, pnDeviceNumber, pnDeviceName);
         }
 
         public ProfinetTopologyInfo GetProfinetTopology(int processId)
@@ -540,7 +540,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].GetProfinetTopology();
+            return _hosts[HostKey(version, processId)].GetProfinetTopology();
         }
 
         public bool SetProfinetSubnet(int processId, string deviceName, string interfaceName, string nodeName, string subnetName)
@@ -548,7 +548,7 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetProfinetSubnet(deviceName, interfaceName, nodeName, subnetName);
+            return _hosts[HostKey(version, processId)].SetProfinetSubnet(deviceName, interfaceName, nodeName, subnetName);
         }
 
         public bool SetProfinetIoController(int processId, string deviceName, string interfaceName, string nodeName, string ioControllerName)
@@ -556,9 +556,14 @@ namespace TiaBridge.Openness
             string version;
             if (!_processVersions.TryGetValue(processId, out version))
                 throw new InvalidOperationException("Unknown process id " + processId + ". Call listInstances first.");
-            return _hosts[version].SetProfinetIoController(deviceName, interfaceName, nodeName, ioControllerName);
+            return _hosts[HostKey(version, processId)].SetProfinetIoController(deviceName, interfaceName, nodeName, ioControllerName);
         }
 
+
+        /// <summary>
+        /// The key of a listed process's own host in the host map.
+        /// </summary>
+        static string HostKey(string version, int processId) => version + "/" + processId;
 
         /// <summary>
         /// Builds a version's isolated domain on first use and caches it. Not synchronized, so
