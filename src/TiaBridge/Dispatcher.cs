@@ -566,8 +566,7 @@ namespace TiaBridge
                     var pid = @params.Value<int?>("processId") ?? throw new ArgumentException("params.processId is required");
                     // The topology result is returned as a JSON object, so GetProfinetTopology
                     // must yield an object-shaped result.
-                    var info = OpennessManager.Instance.GetProfinetTopology(pid);
-                    return JObject.FromObject(info);
+                    return JObject.FromObject(OpennessManager.Instance.GetProfinetTopology(pid));
                 }
 
                 case "setProfinetSubnet":
@@ -643,8 +642,7 @@ namespace TiaBridge
                     // mode is required and is not validated here. Interpreting it is left to
                     // ConsolidateNames.
                     var mode = @params.Value<string>("mode") ?? throw new ArgumentException("params.mode is required");
-                    var info = OpennessManager.Instance.ConsolidateNames(pid, mode);
-                    return JObject.FromObject(info);
+                    return JObject.FromObject(OpennessManager.Instance.ConsolidateNames(pid, mode));
                 }
 
                 // Unknown names raise InvalidOperationException, while missing or empty-typed
@@ -667,7 +665,7 @@ namespace TiaBridge
                 // Elements are read with Values<string>(), so a JSON null element comes through as
                 // a null entry rather than being dropped. Number elements come through as their
                 // text.
-                return ja.Values<string>().Select(v => v).ToArray();
+                return ja.Values<string>().ToArray();
             }
             throw new ArgumentException($"params.{name} is required");
         }

@@ -119,30 +119,30 @@ namespace TiaBridge.Bench
         {
             var om = OpennessManager.Instance;
             var tasks = new List<TaskDef>();
-            tasks.Add(Def("project", "Project info", S("GetProject", pid => (object)om.GetProject(pid))));
-            tasks.Add(Def("statistics", "Project statistics", S("GetProjectStatistics", pid => (object)om.GetProjectStatistics(pid))));
-            tasks.Add(Def("devices", "Device controllers", S("GetDeviceControllers", pid => (object)om.GetDeviceControllers(pid))));
-            tasks.Add(Def("drives", "Drives", S("GetDrives", pid => (object)om.GetDrives(pid))));
-            tasks.Add(Def("safety", "Safety channels", S("GetSafetyChannels(all)", pid => (object)om.GetSafetyChannels(pid, null))));
+            tasks.Add(Def("project", "Project info", S("GetProject", pid => om.GetProject(pid))));
+            tasks.Add(Def("statistics", "Project statistics", S("GetProjectStatistics", pid => om.GetProjectStatistics(pid))));
+            tasks.Add(Def("devices", "Device controllers", S("GetDeviceControllers", pid => om.GetDeviceControllers(pid))));
+            tasks.Add(Def("drives", "Drives", S("GetDrives", pid => om.GetDrives(pid))));
+            tasks.Add(Def("safety", "Safety channels", S("GetSafetyChannels(all)", pid => om.GetSafetyChannels(pid, null))));
             // ioDepth was already checked to be 1–4 in Options.Parse, and it goes into both the
             // label and the call.
-            tasks.Add(Def("ioaddr", "IO addresses", S($"GetIoAddresses(depth={ioDepth})", pid => (object)om.GetIoAddresses(pid, null, ioDepth))));
-            tasks.Add(Def("software-explorer", "PLC software explorer", S("GetSoftwareExplorer", pid => (object)om.GetSoftwareExplorer(pid))));
-            tasks.Add(Def("software-tag-tables", "PLC tag tables", S("GetSoftwareTagTables", pid => (object)om.GetSoftwareTagTables(pid))));
-            tasks.Add(Def("software-types", "PLC types (UDTs)", S("GetSoftwareTypes", pid => (object)om.GetSoftwareTypes(pid))));
-            tasks.Add(Def("software-watch-tables", "PLC watch/force tables", S("GetSoftwareWatchTables", pid => (object)om.GetSoftwareWatchTables(pid))));
+            tasks.Add(Def("ioaddr", "IO addresses", S($"GetIoAddresses(depth={ioDepth})", pid => om.GetIoAddresses(pid, null, ioDepth))));
+            tasks.Add(Def("software-explorer", "PLC software explorer", S("GetSoftwareExplorer", pid => om.GetSoftwareExplorer(pid))));
+            tasks.Add(Def("software-tag-tables", "PLC tag tables", S("GetSoftwareTagTables", pid => om.GetSoftwareTagTables(pid))));
+            tasks.Add(Def("software-types", "PLC types (UDTs)", S("GetSoftwareTypes", pid => om.GetSoftwareTypes(pid))));
+            tasks.Add(Def("software-watch-tables", "PLC watch/force tables", S("GetSoftwareWatchTables", pid => om.GetSoftwareWatchTables(pid))));
             // For multi-call tasks the Items column counts only the first sub-call's result, so
             // reordering these changes the reported count.
             tasks.Add(Def("asi", "AS-i network",
-                S("GetAsiNodes", pid => (object)om.GetAsiNodes(pid)),
-                S("GetSegments(Asi)", pid => (object)om.GetSegments(pid, "Asi"))));
+                S("GetAsiNodes", pid => om.GetAsiNodes(pid)),
+                S("GetSegments(Asi)", pid => om.GetSegments(pid, "Asi"))));
             tasks.Add(Def("profibus", "PROFIBUS network",
-                S("GetProfibusNodes", pid => (object)om.GetProfibusNodes(pid)),
-                S("GetSegments(Profibus)", pid => (object)om.GetSegments(pid, "Profibus")),
-                S("GetIoControllers", pid => (object)om.GetIoControllers(pid))));
+                S("GetProfibusNodes", pid => om.GetProfibusNodes(pid)),
+                S("GetSegments(Profibus)", pid => om.GetSegments(pid, "Profibus")),
+                S("GetIoControllers", pid => om.GetIoControllers(pid))));
             tasks.Add(Def("profinet", "PROFINET network",
-                S("GetProfinetInterfaces", pid => (object)om.GetProfinetInterfaces(pid)),
-                S("GetProfinetTopology", pid => (object)om.GetProfinetTopology(pid))));
+                S("GetProfinetInterfaces", pid => om.GetProfinetInterfaces(pid)),
+                S("GetProfinetTopology", pid => om.GetProfinetTopology(pid))));
             return tasks;
         }
 
@@ -195,15 +195,13 @@ namespace TiaBridge.Bench
             var tasks = new List<System.Threading.Tasks.Task<object>>(task.SubCalls.Length);
             foreach (var sub in task.SubCalls)
             {
-                var captured = sub;
-                tasks.Add(System.Threading.Tasks.Task.Run(() => captured.Run(pid)));
+                tasks.Add(System.Threading.Tasks.Task.Run(() => sub.Run(pid)));
             }
             try
             {
-                var all = tasks.ToArray();
                 // WaitAll waits for every sub-call, even after one faults, and then throws one
                 // AggregateException.
-                System.Threading.Tasks.Task.WaitAll(all);
+                System.Threading.Tasks.Task.WaitAll(tasks.ToArray());
             }
             catch (AggregateException ae)
             {

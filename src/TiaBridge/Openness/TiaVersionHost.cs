@@ -626,11 +626,10 @@ namespace TiaBridge.Openness
                 ? FindAsiNode(deviceName, interfaceName, nodeName)
                 : FindProfibusNode(deviceName, interfaceName, nodeName);
             if (node == null) throw new InvalidOperationException(netType + " node not found: device='" + deviceName + "' interface='" + interfaceName + "' node='" + nodeName + "'");
-            var n = node;
 
             if (string.IsNullOrWhiteSpace(segmentName))
             {
-                if (n.ConnectedSubnet != null) n.DisconnectFromSubnet();
+                if (node.ConnectedSubnet != null) node.DisconnectFromSubnet();
                 return true;
             }
 
@@ -640,9 +639,9 @@ namespace TiaBridge.Openness
             var target = _project.Subnets.FirstOrDefault(s => s.Name == segmentName && s.NetType == wanted)
                 ?? throw new InvalidOperationException("Segment not found: '" + segmentName + "'");
 
-            if (n.ConnectedSubnet?.Name == segmentName) return true;
-            if (n.ConnectedSubnet != null) n.DisconnectFromSubnet();
-            n.ConnectToSubnet(target);
+            if (node.ConnectedSubnet?.Name == segmentName) return true;
+            if (node.ConnectedSubnet != null) node.DisconnectFromSubnet();
+            node.ConnectToSubnet(target);
             return true;
         }
 
@@ -1954,8 +1953,7 @@ namespace TiaBridge.Openness
                 ?? throw new InvalidOperationException("Block folder not found in '" + plcName + "': " + string.Join(" / ", path));
 
             // Override replaces existing objects of the same name in the target folder.
-            var importOptions = Siemens.Engineering.ImportOptions.Override;
-            var imported = folder.Blocks.Import(new System.IO.FileInfo(filePath), importOptions);
+            var imported = folder.Blocks.Import(new System.IO.FileInfo(filePath), Siemens.Engineering.ImportOptions.Override);
             var blocks = new List<PlcBlockInfo>();
             if (imported != null)
             {
@@ -2807,9 +2805,7 @@ namespace TiaBridge.Openness
                 // never reaches SetAttribute.
                 if (mode == "ReadOnly" || mode == "None")
                     throw new InvalidOperationException("Attribute '" + attribute + "' is read-only on this " + kind + ".");
-                var tryTypes = new List<Type>();
-                foreach (var t in info.SupportedTypes) tryTypes.Add(t);
-                foreach (var type in tryTypes)
+                foreach (var type in info.SupportedTypes)
                 {
                     try { return System.ComponentModel.TypeDescriptor.GetConverter(type).ConvertFromInvariantString(value); }
                     catch (Exception) { }
@@ -2938,11 +2934,10 @@ namespace TiaBridge.Openness
                 if (netIface == null) return null;
 
                 // NetworkInterface.OwnedBy = the DeviceItem that owns this interface
-                var currentEngObj = netIface.OwnedBy;
-                if (currentEngObj == null) return null;
+                Siemens.Engineering.IEngineeringObject cursor = netIface.OwnedBy;
+                if (cursor == null) return null;
 
                 // Walk up until reaching a Device instance (max depth safety: 20 hops).
-                Siemens.Engineering.IEngineeringObject cursor = currentEngObj;
                 // This uses the same limit of 20 hops as WalkUpToDeviceName. Any exception along
                 // the chain yields null instead of an error.
                 for (int i = 0; cursor != null && i < 20; i++)

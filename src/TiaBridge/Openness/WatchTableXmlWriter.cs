@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace TiaBridge.Openness
@@ -52,12 +53,10 @@ namespace TiaBridge.Openness
         public static string BuildWatchTableXml(string engineeringVersion, string tableName, string csvData)
         {
             var sb = new StringBuilder();
-            string xmlVersion = engineeringVersion;
-
             // Normalises CRLF and CR to LF so Windows, Unix and old Mac input split the same way.
             string[] lines = (csvData ?? string.Empty).Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
 
-            sb.Append(GetXmlHeader(xmlVersion));
+            sb.Append(GetXmlHeader(engineeringVersion));
             sb.Append(GetWatchTableHeader(tableName));
             sb.Append("\t\t<ObjectList>" + "\n");
 
@@ -266,7 +265,7 @@ namespace TiaBridge.Openness
                 value = value.Substring(0, dotIndex);
 
             // Keeps the first run of digits after cutting at the first dot, e.g. "21 SP1" becomes "21".
-            value = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.TakeWhile(System.Linq.Enumerable.SkipWhile(value, c => !char.IsDigit(c)), char.IsDigit)));
+            value = new string(value.SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray());
             return value.Length > 0 ? "V" + value : "V18";
         }
 
