@@ -2663,7 +2663,7 @@ namespace TiaBridge.Openness
                     foreach (Siemens.Engineering.HW.Node node in ni.Nodes)
                     {
                         if (node.NodeType != Siemens.Engineering.HW.NetType.Profibus) continue;
-                        var node2 = new ProfibusNodeInfo
+                        var nodeInfo = new ProfibusNodeInfo
                         {
                             DeviceName = deviceName,
                             DeviceType = deviceType,
@@ -2672,15 +2672,15 @@ namespace TiaBridge.Openness
                             SubnetName = node.ConnectedSubnet?.Name,
                             IoControllerName = ioControllerName,
                         };
-                        FillAttributeDump(node, node2.Attributes, node2.Writable);
+                        FillAttributeDump(node, nodeInfo.Attributes, nodeInfo.Writable);
                         // The address comes from the attribute dump. It is null when the node
                         // reports no "Address" attribute.
-                        node2.Address = node2.Attributes.TryGetValue("Address", out var addr) ? addr : null;
+                        nodeInfo.Address = nodeInfo.Attributes.TryGetValue("Address", out var addr) ? addr : null;
                         var seg = node.ConnectedSubnet;
                         // Segment attributes are dumped only when the node is connected to a
                         // subnet.
-                        if (seg != null) FillAttributeDump(seg, node2.SubnetAttributes, node2.SubnetWritable);
-                        result.Add(node2);
+                        if (seg != null) FillAttributeDump(seg, nodeInfo.SubnetAttributes, nodeInfo.SubnetWritable);
+                        result.Add(nodeInfo);
                     }
                 }
                 CollectProfibusNodes(deviceName, deviceType, item.DeviceItems, result);
@@ -2721,7 +2721,7 @@ namespace TiaBridge.Openness
                     foreach (Siemens.Engineering.HW.Node node in ni.Nodes)
                     {
                         if (node.NodeType != Siemens.Engineering.HW.NetType.Asi) continue;
-                        var node2 = new AsiNodeInfo
+                        var nodeInfo = new AsiNodeInfo
                         {
                             DeviceName = deviceName,
                             DeviceType = deviceType,
@@ -2730,11 +2730,11 @@ namespace TiaBridge.Openness
                             SubnetName = node.ConnectedSubnet?.Name,
                             IoControllerName = ioControllerName,
                         };
-                        FillAttributeDump(node, node2.Attributes, node2.Writable);
-                        node2.Address = node2.Attributes.TryGetValue("Address", out var addr) ? addr : null;
+                        FillAttributeDump(node, nodeInfo.Attributes, nodeInfo.Writable);
+                        nodeInfo.Address = nodeInfo.Attributes.TryGetValue("Address", out var addr) ? addr : null;
                         var seg = node.ConnectedSubnet;
-                        if (seg != null) FillAttributeDump(seg, node2.SubnetAttributes, node2.SubnetWritable);
-                        result.Add(node2);
+                        if (seg != null) FillAttributeDump(seg, nodeInfo.SubnetAttributes, nodeInfo.SubnetWritable);
+                        result.Add(nodeInfo);
                     }
                 }
                 CollectAsiNodes(deviceName, deviceType, item.DeviceItems, result);
